@@ -35,13 +35,13 @@ namespace Prism.Ioc
     /// <summary>以 Microsoft.Extensions.DependencyInjection 承载的容器：并入的全部服务一同解析。</summary>
     public sealed class ServiceProviderContainer : IContainerExtension
     {
-        private readonly ServiceCollection _services = new ServiceCollection();
+        private readonly IServiceCollection _services = new ServiceCollection();
         private IServiceProvider _provider;
 
         public void Populate(IServiceCollection services)
         {
             foreach (var descriptor in services)
-                ((IServiceCollection)_services).Add(descriptor);
+                _services.Add(descriptor);
         }
 
         public object Resolve(Type type)
