@@ -12,11 +12,11 @@ namespace Plugin.Flow.Editor.Services
     [Singleton<IParamOptionsProvider>]
     public sealed class SubFlowOptionsProvider : IParamOptionsProvider
     {
-        private readonly IFlowWorkspace _editorService;
+        private readonly IFlowWorkspace _workspace;
 
-        public SubFlowOptionsProvider(IFlowWorkspace editorService)
+        public SubFlowOptionsProvider(IFlowWorkspace workspace)
         {
-            _editorService = editorService;
+            _workspace = workspace;
         }
 
         public string Name => "SubFlow";
@@ -24,7 +24,7 @@ namespace Plugin.Flow.Editor.Services
         public IReadOnlyList<ParamOptionInfo> Provide(ParamOptionsQuery query)
         {
             // With no open project the list is empty rather than null.
-            if (_editorService.CurrentProject is not { } project)
+            if (_workspace.CurrentProject is not { } project)
             {
                 return Array.Empty<ParamOptionInfo>();
             }
