@@ -130,8 +130,7 @@ namespace Plugin.Flow.Editor.Services
         public async Task<bool> SaveProjectAsync(FlowProject project, string path = null, CancellationToken ct = default)
         {
             ct.ThrowIfCancellationRequested();
-            var success = _projectStorage.SaveProject(project, path);
-            if (!success) return false;
+            if (!_projectStorage.SaveProject(project, path)) return false;
             // CurrentProject is replaced only after storage succeeds, and no ProjectChanged event
             // is raised for it.
             CurrentProject = project;
