@@ -181,7 +181,7 @@ namespace Plugin.Flow.Editor.Services
         }
 
         /// <summary>
-        /// 将工程中全部类别为 Auto 的流程作为一次批与顺序执行。
+        /// 将工程中全部类别为 Auto 的流程作为一批按顺序执行。
         /// </summary>
         public async Task<FlowResult> RunAllAsync(CancellationToken ct = default)
         {
